@@ -61,10 +61,6 @@ namespace Subassembly
 				}
 				else // If the tpl file doesn't exist, dont't do anything here
 				{
-					// With an existing proxy but no template, this returns before
-					// InitializeMethods, so every delegate stays null and each public call throws
-					// NullReferenceException.
-					return;
 				}
 			}
 

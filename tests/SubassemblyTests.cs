@@ -83,5 +83,17 @@ namespace Subassembly.Tests
 			Assert.NotEqual(0, run.Item1);
 			Assert.Contains("Failed to compile assembly from source!", run.Item2);
 		}
+
+		[Fact]
+		public void ExistingProxyAnswersWithoutTemplate()
+		{
+			Run("");
+			File.Delete(Path.Combine(_dir, _template));
+
+			Tuple<int, string> run = Run("Draw");
+
+			Assert.Equal(0, run.Item1);
+			Assert.Contains("Draw bb0cb168cea049ffb098bd89b8330eeb", run.Item2);
+		}
 	}
 }
