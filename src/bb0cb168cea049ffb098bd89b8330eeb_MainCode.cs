@@ -23,8 +23,7 @@ namespace Subassembly
 		/// </summary>
 		static Entwässerungsrinne()
 		{
-			// Static fields are reset explicitly so every early return leaves them in a known null
-			// state.
+			// Static fields are reset explicitly so they start in a known null state.
 			_subassemblyProxy = null;
 			_DrawMethod = null;
 			_GetLogicalNamesMethod = null;
@@ -117,8 +116,10 @@ namespace Subassembly
 				// Finally, create the instance of proxy object
 				_subassemblyProxy = Activator.CreateInstance(type);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				// Keep the cause instead of leaving null fields for the calls to trip over
+				throw new System.ApplicationException("Failed to load proxy assembly!", e);
 			}
 		}
 
@@ -137,7 +138,10 @@ namespace Subassembly
 				{
 					// This exception escapes the static constructor, so the type fails with
 					// TypeInitializationException and stays unusable for the rest of the process.
-					throw new System.ApplicationException("Failed to compile assembly from source!" + result.Errors.ToString());
+					string errors = "";
+					foreach (CompilerError error in result.Errors)
+						errors += Environment.NewLine + error;
+					throw new System.ApplicationException("Failed to compile assembly from source!" + errors);
 				}
 			}
 		}
