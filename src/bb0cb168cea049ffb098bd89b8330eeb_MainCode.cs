@@ -128,12 +128,12 @@ namespace Subassembly
 		{
 			// The third argument asks for debug information, which also writes a symbol file next
 			// to the dll.
-			CompilerParameters compilerParametters = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
+			CompilerParameters compilerParameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
 			// Create dll file
-			compilerParametters.GenerateExecutable = false;
+			compilerParameters.GenerateExecutable = false;
 			using (CSharpCodeProvider provider = new CSharpCodeProvider())
 			{
-				CompilerResults result = provider.CompileAssemblyFromSource(compilerParametters, sourceCodes);
+				CompilerResults result = provider.CompileAssemblyFromSource(compilerParameters, sourceCodes);
 				if(result.Errors.HasErrors)
 				{
 					// This exception escapes the static constructor, so the type fails with
